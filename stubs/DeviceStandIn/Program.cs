@@ -1,0 +1,19 @@
+using System;
+using System.Threading;
+
+namespace DeviceStandIn
+{
+    public static class Program
+    {
+        /// <summary>
+        /// DeviceStandIn.exe text|binary PORT: answers on PORT until it is stopped.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            var standIn = new TextStandIn();
+            standIn.Start(args[1]);
+            Console.WriteLine("The {0} device stand-in answers on {1}", args[0], args[1]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
