@@ -1,12 +1,13 @@
 #!/usr/bin/env bash
-# ./example.sh text: runs the example against the device stand-in over a fresh pair of
+# ./example.sh text|binary: runs the example against the device stand-in over a fresh pair of
 # pseudo-terminals, with the serial-line shim preloaded, then cleans up.
 set -e
 cd "$(dirname "$0")"
 mode=${1:-text}
 case "$mode" in
     text) name="Cyvotro USB" ;;
-    *) echo "usage: $0 text" >&2; exit 2 ;;
+    binary) name="Cyvotro_Lite_FREQ" ;;
+    *) echo "usage: $0 text|binary" >&2; exit 2 ;;
 esac
 
 gcc -shared -fPIC -o stubs/ptyserial.so stubs/ptyserial.c -ldl

@@ -10,7 +10,7 @@ namespace DeviceStandIn
         /// </summary>
         public static void Main(string[] args)
         {
-            var standIn = new TextStandIn();
+            StandIn standIn = args[0] == "binary" ? new BinaryStandIn() : (StandIn)new TextStandIn();
             standIn.Start(args[1]);
             Console.WriteLine("The {0} device stand-in answers on {1}", args[0], args[1]);
             Thread.Sleep(Timeout.Infinite);
