@@ -42,16 +42,15 @@ namespace DeviceStandIn
             var data = frame.Skip(6).Take(frame.Length - 7).ToArray();
             var encrypted = command > 3 && command != 20;
 
-            byte[] reply;
+            byte[] reply = null;
             try
             {
-                if (frame[frame.Length - 1] != Sum(frame))
-                    throw new ArgumentException("checksum");
-                reply = Handle(command, encrypted && data.Length > 0 ? Crypt(data, false) : data);
+                if (frame[frame.Length - 1] == Sum(frame))
+                    reply = Handle(command, encrypted && data.Length > 0 ? Crypt(data, false) : data);
             }
             catch (Exception)
             {
-                reply = null;
+                // A request that it can't decrypt or read is refused.
             }
 
             if (encrypted && reply != null && reply.Length > 0)
