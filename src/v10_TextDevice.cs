@@ -262,11 +262,11 @@ namespace iolib.DeviceImplementations
                 result = false;
             }
 
-            // After a short pause "$RS" is sent whatever the outcome. Its reply line is read with
-            // no time limit and discarded.
+            // After a short pause "$RS" is sent whatever the outcome. Its reply line is read for up
+            // to five seconds and discarded.
             Thread.Sleep(500);
             Write(Encoding.ASCII.GetBytes("$RS\r\n"));
-            ReadLine(out packet, TimeSpan.Zero);
+            ReadLine(out packet, TimeSpan.FromMilliseconds(5000));
 
             return result;
         }
@@ -365,8 +365,9 @@ namespace iolib.DeviceImplementations
 
             byte[] respPacket;
 			
-            // TimeSpan.Zero makes ReadLine wait for a full line with no overall limit.
-            ReadLine(out respPacket, TimeSpan.Zero);
+            // After five seconds ReadLine returns what has arrived, so a device that does not answer
+            // cannot hold the caller.
+            ReadLine(out respPacket, TimeSpan.FromMilliseconds(5000));
 
             return Regex.Match(Encoding.ASCII.GetString(respPacket), response);
         }
