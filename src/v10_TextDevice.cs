@@ -168,8 +168,8 @@ namespace iolib.DeviceImplementations
             if (respMatch.Success)
                 return new DeviceStatus(new byte[2])
                 {
-                    IsActive = respMatch.Groups[2].Value == "1" ? true : false,
-                    IsBlocked = respMatch.Groups[3].Value == "1" ? true : false
+                    IsActive = respMatch.Groups[2].Value == "1",
+                    IsBlocked = respMatch.Groups[3].Value == "1"
                 };
 
             // A reply that does not match is an error rather than a default status.
@@ -252,10 +252,7 @@ namespace iolib.DeviceImplementations
 
                 MessageBox.Show(response);
 
-                if (response.Contains(RESP_ACTIVATION))
-                    result = true;
-                else
-                    result = false;
+                result = response.Contains(RESP_ACTIVATION);
             }
             catch
             {
@@ -293,7 +290,7 @@ namespace iolib.DeviceImplementations
 
             var acts = new List<ActivationInfo>();
 
-            var respMatch = System.Text.RegularExpressions.Regex.Match(response, RESP_ACTIVEINFORM);
+            var respMatch = Regex.Match(response, RESP_ACTIVEINFORM);
             if (!respMatch.Success)
                 return acts.ToArray();
 
@@ -304,7 +301,7 @@ namespace iolib.DeviceImplementations
             {
                 // Each entry is a two-digit index followed directly by the date as "dd.MM.yyyy
                 // HH.mm", for example "03" and then the date gives index 3.
-                var match = System.Text.RegularExpressions.Regex.Match(actMatch, "(\\d{2})(\\d{2})\\.(\\d{2})\\.(\\d{4})\\s(\\d{2})\\.(\\d{2})");
+                var match = Regex.Match(actMatch, "(\\d{2})(\\d{2})\\.(\\d{2})\\.(\\d{4})\\s(\\d{2})\\.(\\d{2})");
                 try
                 {
                     acts.Add(new ActivationInfo()
@@ -441,7 +438,7 @@ namespace iolib.DeviceImplementations
             }
         }
 
-        public System.DateTime GetSystemTime()
+        public DateTime GetSystemTime()
         {
             throw new NotSupportedException();
         }
