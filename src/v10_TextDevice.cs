@@ -297,11 +297,11 @@ namespace iolib.DeviceImplementations
             if (String.IsNullOrEmpty(respMatch.Groups[1].Value))
                 return acts.ToArray();
 
-            foreach (var actMatch in respMatch.Groups[1].Value.Split(';'))
+            foreach (var actEntry in respMatch.Groups[1].Value.Split(';'))
             {
                 // Each entry is a two-digit index followed directly by the date as "dd.MM.yyyy
                 // HH.mm", for example "03" and then the date gives index 3.
-                var match = Regex.Match(actMatch, "(\\d{2})(\\d{2})\\.(\\d{2})\\.(\\d{4})\\s(\\d{2})\\.(\\d{2})");
+                var match = Regex.Match(actEntry, "(\\d{2})(\\d{2})\\.(\\d{2})\\.(\\d{4})\\s(\\d{2})\\.(\\d{2})");
                 try
                 {
                     acts.Add(new ActivationInfo()
@@ -400,10 +400,10 @@ namespace iolib.DeviceImplementations
             DateTime readStartTime = DateTime.Now;
 
             buffer = new byte[0];
-            var rnRecvd = false;
-            var rnRecvd2 = false;
+            var crReceived = false;
+            var lfReceived = false;
 
-            while (!(rnRecvd && rnRecvd2))
+            while (!(crReceived && lfReceived))
             {
                 if (maxTimeout.TotalMilliseconds != 0)
                 {
@@ -423,11 +423,11 @@ namespace iolib.DeviceImplementations
 
                 for (int i = 0; i < length; i++)
                 {
-                    if (!rnRecvd)
-                        rnRecvd = respBuffer[i] == (byte)'\r';
+                    if (!crReceived)
+                        crReceived = respBuffer[i] == (byte)'\r';
 
-                    if (!rnRecvd2)
-                        rnRecvd2 = respBuffer[i] == (byte)'\n';
+                    if (!lfReceived)
+                        lfReceived = respBuffer[i] == (byte)'\n';
                 }
 
                 // Everything read is kept, including bytes that arrived after the line end in the
