@@ -203,7 +203,7 @@ namespace iolib.DeviceImplementations
                 throw new InvalidOperationException();
 
             // Only the packet's version becomes the major number; the minor is always 0.
-            return new Version((int)packet.Version, 0);
+            return new Version(packet.Version, 0);
         }
 
         public DateTime GetSystemTime()
