@@ -97,20 +97,20 @@ namespace iolib.DeviceImplementations
 
             var time = DateTime.Now;
 
-            var blockCode = Encoding.ASCII.GetBytes(activationCode);
+            var codeBytes = Encoding.ASCII.GetBytes(activationCode);
 
-            var blockTime = BitConverter.GetBytes((ushort)time.Year);
+            var yearBytes = BitConverter.GetBytes((ushort)time.Year);
 
-            byte[] completeBlock = new byte[]
+            byte[] timeBlock = new byte[]
             {
                 (byte) time.Day, (byte) time.Month,
-                blockTime[0], blockTime[1],
+                yearBytes[0], yearBytes[1],
                 (byte) time.Hour, (byte) time.Minute
             };
 
-            byte[] packetTransmitBlock = new byte[blockCode.Length + completeBlock.Length];
-            blockCode.CopyTo(packetTransmitBlock, 0);
-            completeBlock.CopyTo(packetTransmitBlock, blockCode.Length);
+            byte[] packetTransmitBlock = new byte[codeBytes.Length + timeBlock.Length];
+            codeBytes.CopyTo(packetTransmitBlock, 0);
+            timeBlock.CopyTo(packetTransmitBlock, codeBytes.Length);
 
             var packet = ProcessCommand(8, packetTransmitBlock, true);
 
@@ -127,12 +127,12 @@ namespace iolib.DeviceImplementations
                     throw new InvalidOperationException();
             }
 
-            var blockCode = Encoding.ASCII.GetBytes(unblockCode);
+            var unblockCodeBytes = Encoding.ASCII.GetBytes(unblockCode);
 
-            var packetTransmitBlock = new byte[blockCode.Length + 1];
+            var packetTransmitBlock = new byte[unblockCodeBytes.Length + 1];
             // The first byte selects the action: 1 locks and 0 unlocks.
             packetTransmitBlock[0] = (byte)(block ? 1 : 0);
-            blockCode.CopyTo(packetTransmitBlock, 1);
+            unblockCodeBytes.CopyTo(packetTransmitBlock, 1);
 
             var packet = ProcessCommand(9, packetTransmitBlock, true);
 
@@ -226,12 +226,12 @@ namespace iolib.DeviceImplementations
         public bool SetSystemTime(DateTime time)
         {
             // This uses the same 6-byte layout that GetSystemTime reads.
-            var conf = BitConverter.GetBytes((short)time.Year);
+            var yearBytes = BitConverter.GetBytes((short)time.Year);
 
             byte[] packetTransmitBlock = new byte[]
             {
                 (byte)time.Day, (byte)time.Month,
-                conf[0], conf[1],
+                yearBytes[0], yearBytes[1],
                 (byte)time.Hour, (byte)time.Minute
             };
 
